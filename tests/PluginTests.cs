@@ -80,6 +80,20 @@ namespace Tests
         }
 
         [Fact]
+        public void DdkKitIncludePathLeavesTheStatusAsItCame()
+        {
+            CompleteDdk();
+            Environment.SetEnvironmentVariable("DDK_INC_PATH", null);
+            Assert.True(new DDKBuildEnvironmentClass().SetBuildEnvironment(false));
+            Assert.Contains(FileUtility.GetString(194), Log("warning.log"));
+
+            // An earlier failure survives the kit include step.
+            Environment.SetEnvironmentVariable("SDV", null);
+            Assert.False(new DDKBuildEnvironmentClass().SetBuildEnvironment(false));
+            Assert.Contains(FileUtility.GetString(294), Log("error.log"));
+        }
+
+        [Fact]
         public void RazzleSetsACompleteEnvironment()
         {
             string publicRoot = CompleteRazzle();
@@ -127,6 +141,18 @@ namespace Tests
             Assert.Equal("SDV_WP8.cmd post", wp8.PostBuildCommandFile);
             Assert.Equal("build.wp.armchk.log", wp8.BuildLog);
             Assert.Equal("build.wp.armchk.err", wp8.BuildError);
+        }
+
+        [Fact]
+        public void Wp8LogsTheHeaderFoldersItChose()
+        {
+            CompleteWp8();
+            WP8BuildEnvironmentClass wp8 = new WP8BuildEnvironmentClass();
+
+            wp8.SetBuildEnvironment(false);
+            string header = FileUtility.GetString(1020) + FileUtility.GetString(1141);
+            Assert.Contains(header + wp8.WdmPath + Environment.NewLine, Log("information.log"));
+            Assert.Contains(header + wp8.NTDdkPath + Environment.NewLine, Log("information.log"));
         }
 
         [Fact]

@@ -103,10 +103,9 @@ namespace DDKBuildEnvironment
                         Console.WriteLine(FileUtility.GetString(193) + "{0}.", this.NTDdkPath);
                     }
                     FileUtility.AppendToWarningLog(FileUtility.GetString(193) + this.NTDdkPath);
-                    // A missing or empty kit include path is logged as a warning but still sets
-                    // status to true, so this step never fails the environment, unlike the Ifs and
-                    // Wdm paths.
-                    status = true;
+                    // A missing or empty kit include path is logged as a warning and leaves the
+                    // status as it came in, so this step never fails the environment, unlike the
+                    // Ifs and Wdm paths.
                 }
             }
             else
@@ -116,7 +115,6 @@ namespace DDKBuildEnvironment
                     Console.WriteLine(FileUtility.GetString(194));
                 }
                 FileUtility.AppendToWarningLog(FileUtility.GetString(194));
-                status = true;
             }
             return status;
         }

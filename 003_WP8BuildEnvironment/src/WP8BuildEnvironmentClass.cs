@@ -310,14 +310,12 @@ namespace WP8BuildEnvironment
         {
             if (System.IO.Directory.Exists(path))
             {
-                // This logs the current WdmPath field, not the path being returned, so on the
-                // first call it shows the earlier value.
-                FileUtility.AppendToInformationLog(FileUtility.GetString(1020) + FileUtility.GetString(1141) + this.WdmPath);
+                FileUtility.AppendToInformationLog(FileUtility.GetString(1020) + FileUtility.GetString(1141) + path);
                 return path;
             }
             else if (System.IO.Directory.Exists(path2))
             {
-                FileUtility.AppendToInformationLog(FileUtility.GetString(1020) + FileUtility.GetString(1141) + this.WdmPath);
+                FileUtility.AppendToInformationLog(FileUtility.GetString(1020) + FileUtility.GetString(1141) + path2);
                 return path2;
             }
 

@@ -91,6 +91,8 @@ namespace Tests
             Environment.SetEnvironmentVariable("SDV", null);
             Assert.False(new DDKBuildEnvironmentClass().SetBuildEnvironment(false));
             Assert.Contains(FileUtility.GetString(294), Log("error.log"));
+            Environment.SetEnvironmentVariable("DDK_INC_PATH", Path.Combine(this.root, "noddkinc"));
+            Assert.False(new DDKBuildEnvironmentClass().SetBuildEnvironment(false));
         }
 
         [Fact]
@@ -153,6 +155,12 @@ namespace Tests
             string header = FileUtility.GetString(1020) + FileUtility.GetString(1141);
             Assert.Contains(header + wp8.WdmPath + Environment.NewLine, Log("information.log"));
             Assert.Contains(header + wp8.NTDdkPath + Environment.NewLine, Log("information.log"));
+
+            // Without the SDXROOT folder the DDK_INC_PATH folder is chosen and logged.
+            Directory.Delete(Path.Combine(this.root, "sdx/public/CoreSystem/ddk/inc"));
+            Environment.SetEnvironmentVariable("DDK_INC_PATH", Folder("ddkinc"));
+            wp8.SetBuildEnvironment(false);
+            Assert.Contains(header + Folder("ddkinc") + Environment.NewLine, Log("information.log"));
         }
 
         [Fact]

@@ -37,9 +37,6 @@ namespace DDKBuildEnvironment
             // survives the later checks and the overall result is true only when every step
             // passes.
             status = SetSdvEnvironment(status);
-            // The install path is checked a second time here, after SetSdvEnvironment has already
-            // checked it, so a missing or bad path writes its console line and error log entry
-            // twice.
             status = CheckSdvInstallPath(status);
 
             status = GetBuildType(status);
@@ -225,7 +222,6 @@ namespace DDKBuildEnvironment
         private bool SetSdvEnvironment(bool status)
         {
             this.SdvInstallPath = BuildEnvironment.ReadEnvironmentVriables("SDV");
-            status = CheckSdvInstallPath(status);
             return status;
         }
 

@@ -105,9 +105,6 @@ namespace RazzleBuildEnvironment
         private bool SetSdvEnvironment(bool status)
         {
             this.SdvInstallPath = BuildEnvironmentPluginBaseClass.BuildEnvironment.ReadEnvironmentVriables("SDV");
-            // The install path is checked here and again right after this call, so a missing or
-            // absent folder writes its console line and error log entry twice.
-            status = this.CheckSdvInstallPath(status);
             return status;
         }
 

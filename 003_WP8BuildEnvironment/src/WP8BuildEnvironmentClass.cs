@@ -37,11 +37,9 @@ namespace WP8BuildEnvironment
             // Each step below gets the status so far and hands it back, possibly set to false, so
             // every check runs and logs even after an earlier one fails.
             status &= this.SetPublicRoot(status);
-            // Runs even when SetPublicRoot already failed, so its log lines still appear; status
-            // only goes from true to false, never back.
+            // Runs even when SetPublicRoot already failed, so the install path check below still
+            // logs; status only goes from true to false, never back.
             status &= this.SetSdvEnvironment(status);
-            // Checks the same SdvInstallPath that SetSdvEnvironment just checked, so a missing or
-            // bad SDV folder writes its message twice.
             status &= this.CheckSdvInstallPath(status);
             status &= this.GetBuildType(status);
             status &= this.GetBuildArch(status);
@@ -70,7 +68,6 @@ namespace WP8BuildEnvironment
         private bool SetSdvEnvironment(bool status)
         {
             this.SdvInstallPath = ReadEnvironmentVriables("SDV");
-            status = this.CheckSdvInstallPath(status);
             return status;
         }
 
